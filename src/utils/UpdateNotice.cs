@@ -39,7 +39,7 @@ namespace VelleTix.utils
         {
             // Caps the request at 10 seconds and the response at 16 KB.
             using(var client=new HttpClient{Timeout=TimeSpan.FromSeconds(10),MaxResponseContentBufferSize=16*1024})
-            using(var response=await client.GetAsync(VersionUrl).ConfigureAwait(false))
+            using(var response=await client.GetAsync(InitConfig.GetConfigValue("updateUrl")).ConfigureAwait(false))
             {response.EnsureSuccessStatusCode();return ParseVersion(await response.Content.ReadAsStringAsync().ConfigureAwait(false));}
         }
         /// <summary>

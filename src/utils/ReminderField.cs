@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Globalization;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace VelleTix.utils
@@ -21,7 +22,7 @@ namespace VelleTix.utils
         {
             this.dateMode=dateMode;this.theme=theme;value=DateTime.Now;BackColor=Color.White;
             SetStyle(ControlStyles.UserPaint|ControlStyles.AllPaintingInWmPaint|ControlStyles.OptimizedDoubleBuffer,true);
-            inputFont=new Font("Microsoft YaHei UI",9F);
+            inputFont=new Font("Microsoft YaHei UI",9.5F);
             input=new MaskedTextBox(dateMode?"0000-00-00":"00\\:00"){Culture=CultureInfo.InvariantCulture,BorderStyle=BorderStyle.None,BackColor=Color.FromArgb(248,250,252),ForeColor=Color.FromArgb(43,47,54),Font=inputFont,PromptChar='_',HidePromptOnLeave=true,AccessibleName=dateMode?"提醒日期，格式为年-月-日":"提醒时间，24小时制",TabStop=true};
             picker=new ToolIconButton{IconId=dateMode?"calendar":"clock",Theme=theme,BackColor=input.BackColor,AccessibleName=dateMode?"打开日历":"选择时间"};
             picker.Click+=delegate{OpenPicker();};
@@ -69,6 +70,8 @@ namespace VelleTix.utils
                 // AddYears, AddMonths or AddDays can throw past DateTime limits; the catch below
                 // leaves the value unchanged.
                 candidate=dateMode?(start<4?value.AddYears(step):(start<7?value.AddMonths(step):value.AddDays(step))):(start<3?value.AddHours(step):value.AddMinutes(step));
+                // Time mode steps within the day, so passing midnight keeps the date.
+                if(!dateMode)candidate=value.Date.Add(candidate.TimeOfDay);
                 if(dateMode&&(candidate<DateTimePicker.MinimumDateTime||candidate>DateTimePicker.MaximumDateTime))return;
                 Accept(candidate);SyncText();
                 // Reselects the stepped segment so repeated Up/Down keeps changing the same part.
@@ -103,7 +106,8 @@ namespace VelleTix.utils
             menus.Add(menu);popup=menu;
             if(dateMode)
             {
-                var calendar=new MonthCalendar{MaxSelectionCount=1,ShowTodayCircle=false,Margin=Padding.Empty};calendar.SetDate(value.Date);
+                // The field's font sizes the calendar; at 9.5 pt Mono also draws its day grid, which it drops at 9 pt.
+                var calendar=new MonthCalendar{MaxSelectionCount=1,ShowTodayCircle=false,Margin=Padding.Empty,Font=inputFont};calendar.SetDate(value.Date);
                 calendar.DateSelected+=delegate(object sender,DateRangeEventArgs e){Accept(e.Start.Date);SyncText();menu.Close();};AddPickerContent(menu,calendar);
             }
             else
@@ -129,8 +133,17 @@ namespace VelleTix.utils
             // Disposal is posted instead of done inside the Closed handler of the same menu. It is
             // skipped while the field is being disposed, because Dispose handles every tracked
             // menu.
-            menu.Closed+=delegate{if(popup==menu)popup=null;if(!releasing&&IsHandleCreated)BeginInvoke(new Action(delegate{menus.Remove(menu);menu.Dispose();}));};
+            menu.Closed+=delegate{ReleaseKeyboardCapture(menu);if(popup==menu)popup=null;if(!releasing&&IsHandleCreated)BeginInvoke(new Action(delegate{menus.Remove(menu);menu.Dispose();}));};
             menu.Show(this,new Point(0,Height+4));
+        }
+        /// <summary>
+        /// Mono keeps a closed drop-down as its keyboard capture and reads its handle on the next
+        /// click, which throws once the menu is disposed; Windows has no such property.
+        /// </summary>
+        private static void ReleaseKeyboardCapture(ToolStripDropDown menu)
+        {
+            var capture=typeof(Application).GetProperty("KeyboardCapture",BindingFlags.NonPublic|BindingFlags.Static);
+            if(capture!=null&&capture.GetValue(null)==menu)capture.SetValue(null,null);
         }
         private static void AddPickerContent(ToolStripDropDown menu,Control content)
         {

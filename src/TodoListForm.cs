@@ -123,7 +123,7 @@ namespace VelleTix
             list.SelectedItem = list.Items.Cast<TodoItem>().FirstOrDefault(candidate => candidate.CloudId == item.CloudId);
         }
 
-        private static void ToggleDone(TodoItem todo)
+        internal static void ToggleDone(TodoItem todo)
         {
             TodoStore.Update(todo, item => { item.Done = !item.Done; item.DoneAt = item.Done ? DateTime.Now : (DateTime?)null; });
         }

@@ -58,6 +58,7 @@ namespace VelleTix
             Controls.Add(bar);
             Controls.Add(search);
             menu = new ContextMenuStrip();
+            menu.Items.Add("截图", null, (s, e) => ScreenshotHelper.Start());
             var menuButton = new ToolIconButton { IconId = "menu", Size = new Size(30, 30), AccessibleName = "菜单" };
             menuButton.Click += (s, e) => menu.Show(menuButton, new Point(0, menuButton.Height));
             FormChrome.ApplyStandardHeader(this, Text, NoteTheme.Default, menuButton);

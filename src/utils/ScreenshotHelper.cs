@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace VelleTix.utils
 {
-    internal static class ScreenshotHelper
+    internal static partial class ScreenshotHelper
     {
         /// <summary>Shows a copy of the image in its own window, scaled down to fit the working area.</summary>
         internal static Form PreviewImage(Bitmap image)

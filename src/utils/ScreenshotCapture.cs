@@ -19,10 +19,17 @@ namespace VelleTix.utils
         /// <summary>Freezes the whole virtual screen and lets the user drag a region of it.</summary>
         internal static void Start()
         {
-            Rectangle screen = SystemInformation.VirtualScreen;
-            var frozen = new Bitmap(screen.Width, screen.Height, PixelFormat.Format32bppArgb);
-            using (var g = Graphics.FromImage(frozen)) g.CopyFromScreen(screen.Location, Point.Empty, screen.Size);
-            Start(frozen);
+            // The menu that started it is still on screen, so the screen is frozen once it is gone.
+            var later = new Timer { Interval = 200 };
+            later.Tick += (s, e) =>
+            {
+                later.Dispose();
+                Rectangle screen = SystemInformation.VirtualScreen;
+                var frozen = new Bitmap(screen.Width, screen.Height, PixelFormat.Format32bppArgb);
+                using (var g = Graphics.FromImage(frozen)) g.CopyFromScreen(screen.Location, Point.Empty, screen.Size);
+                Start(frozen);
+            };
+            later.Start();
         }
 
         /// <summary>Shows the frozen image over the virtual screen; the overlay owns and disposes it.</summary>

@@ -187,7 +187,7 @@ namespace VelleTix.utils
         }
 
         private static readonly Color Ink = Color.FromArgb(230, 45, 45);
-        private static readonly string[] Tools = { "rect", "arrow", "mosaic", "text", "eyedropper" };
+        private static readonly string[] ToolIds = { "rect", "arrow", "mosaic", "text", "eyedropper" };
         private readonly Bitmap image;
         private readonly List<Mark> marks = new List<Mark>();
         private readonly Font textFont = new Font("Microsoft YaHei UI", 14f, FontStyle.Bold);
@@ -265,7 +265,7 @@ namespace VelleTix.utils
         {
             tool = id;
             Cursor = tool == null ? Cursors.SizeAll : tool == "text" ? Cursors.IBeam : Cursors.Cross;
-            foreach (string each in Tools) Toolbar.Tools.Buttons[each].BackColor = each == tool ? Color.FromArgb(222, 234, 248) : Color.White;
+            foreach (string each in ToolIds) Toolbar.Tools.Buttons[each].BackColor = each == tool ? Color.FromArgb(222, 234, 248) : Color.White;
             Toolbar.Tools.Invalidate(true);
         }
 

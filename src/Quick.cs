@@ -58,6 +58,7 @@ namespace VelleTix
             Controls.Add(bar);
             Controls.Add(search);
             menu = new ContextMenuStrip();
+            menu.Items.Add("账号", null, (s, e) => { var open = Application.OpenForms.OfType<settings.AccountForm>().FirstOrDefault(); if (open != null) open.Activate(); else new settings.AccountForm(CloudSync.Current).Show(); });
             var menuButton = new ToolIconButton { IconId = "menu", Size = new Size(30, 30), AccessibleName = "菜单" };
             menuButton.Click += (s, e) => menu.Show(menuButton, new Point(0, menuButton.Height));
             FormChrome.ApplyStandardHeader(this, Text, NoteTheme.Default, menuButton);
@@ -94,6 +95,7 @@ namespace VelleTix
             {
                 foreach (var file in files)
                 {
+                    if (!CloudStore.CanShow(file)) continue;
                     var info = new FileInfo(file);
                     NoteIndex.Entry entry;
                     if (!index.TryGet(file, info.LastWriteTime, info.Length, out entry))
@@ -109,7 +111,7 @@ namespace VelleTix
                             continue;
                         }
                     }
-                    items.Add(new NoteItem { Path = file, Title = entry.Title, Summary = entry.Summary, SearchText = entry.SearchText, Modified = info.LastWriteTime });
+                    items.Add(new NoteItem { Path = file, Title = CloudSync.Current?.DisplayTitle(Path.GetFileName(file), entry.Title) ?? entry.Title, Summary = entry.Summary, SearchText = entry.SearchText, Modified = info.LastWriteTime, Status = CloudSync.Current?.NoteStatus(file), Error = CloudSync.Current?.NoteError(file) });
                 }
             }
             finally { reader?.Dispose(); }
@@ -173,6 +175,7 @@ namespace VelleTix
         internal static void Delete(string path)
         {
             path = Path.GetFullPath(path);
+            CloudSync.Current?.Deleted(path);
             foreach (var form in Application.OpenForms.OfType<note>().Where(form => form.FilePath == path).ToArray()) form.DiscardAndClose();
             File.Delete(path);
             File.Delete(path + ".meta.json");

@@ -85,6 +85,7 @@ namespace VelleTix
                 dirty = false;
                 NoteIndex.UpdateFromText(FilePath, text);
                 NoteIndex.Load().Save();
+                CloudSync.Current?.Saved(FilePath);
                 Storage.NotifyNotesChanged();
                 return true;
             }

@@ -104,7 +104,7 @@ namespace VelleTix.utils
                 var session = Session;
                 if (disposed) throw new OperationCanceledException();
                 if (session == null || NeedsLogin || session.ReauthenticationRequired) throw new CloudApiException(401, "请重新登录，本机内容已保留。", "session_revoked");
-                var refresh = !string.IsNullOrEmpty(session.RefreshToken), upgrading = !string.IsNullOrEmpty(session.PendingRefreshRequestId);
+                bool refresh = !string.IsNullOrEmpty(session.RefreshToken), upgrading = !string.IsNullOrEmpty(session.PendingRefreshRequestId);
                 // The cached token is reused only while all of these hold: it has 43 characters,
                 // it has more than 45 seconds left, no refresh is pending, and it is not the token
                 // just rejected.

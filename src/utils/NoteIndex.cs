@@ -174,7 +174,10 @@ namespace VelleTix.utils
             return false;
         }
 
-        internal static string TextOnlyRtf(string rtf)
+        internal static string TextOnlyRtf(string rtf) { return ReplaceEmbeddedContent(rtf, group => @"{\uc1 [\u22270?\u29255?]}"); }
+
+        /// <summary>Hands each embedded group (picture or object), braces included, to replace and keeps what it returns.</summary>
+        internal static string ReplaceEmbeddedContent(string rtf, Func<string, string> replace)
         {
             var sb = new StringBuilder(Math.Min(rtf.Length, 64 * 1024));
             int i = 0;
@@ -184,13 +187,13 @@ namespace VelleTix.utils
                 {
                     // Depth starts at 1 for the opening brace. Escaped braces go through
                     // SkipControl, so they never change the depth.
-                    int depth = 1; i++;
+                    int depth = 1, groupStart = i; i++;
                     while (i < rtf.Length && depth > 0)
                     {
                         if (rtf[i] == '\\') SkipControl(rtf, ref i);
                         else { if (rtf[i] == '{') depth++; else if (rtf[i] == '}') depth--; i++; }
                     }
-                    sb.Append(@"{\uc1 [\u22270?\u29255?]}");
+                    sb.Append(replace(rtf.Substring(groupStart, i - groupStart)));
                 }
                 else if (rtf[i] == '\\') { int start = i; SkipControl(rtf, ref i); sb.Append(rtf, start, i - start); }
                 else sb.Append(rtf[i++]);

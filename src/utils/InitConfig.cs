@@ -26,11 +26,21 @@ namespace VelleTix.utils
             }
         }
 
+        private static Dictionary<string, string> values;
+        private static string loadedFrom;
+
+        /// <summary>
+        /// The settings, read once per data folder: the list asks for notesPath once per note, so
+        /// the file is not read again on every lookup.
+        /// </summary>
         private static Dictionary<string, string> Read()
         {
+            if (values != null && loadedFrom == ConfigPath) return values;
+            loadedFrom = ConfigPath;
             // A missing or unreadable file means every setting takes its default.
-            try { return JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(ConfigPath)) ?? new Dictionary<string, string>(); }
-            catch (Exception ex) when (ex is IOException || ex is JsonException || ex is UnauthorizedAccessException) { return new Dictionary<string, string>(); }
+            try { values = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(ConfigPath)); }
+            catch (Exception ex) when (ex is IOException || ex is JsonException || ex is UnauthorizedAccessException) { values = null; }
+            return values = values ?? new Dictionary<string, string>();
         }
 
         internal static string GetConfigValue(string name)
@@ -47,9 +57,11 @@ namespace VelleTix.utils
         {
             lock (gate)
             {
-                var values = Read();
-                if (value == null) values.Remove(name); else values[name] = value;
-                Storage.WriteText(ConfigPath, JsonConvert.SerializeObject(values, Formatting.Indented));
+                var changed = new Dictionary<string, string>(Read());
+                if (value == null) changed.Remove(name); else changed[name] = value;
+                Storage.WriteText(ConfigPath, JsonConvert.SerializeObject(changed, Formatting.Indented));
+                // Kept only once written, so a failed write leaves the stored settings in force.
+                values = changed;
             }
         }
 

@@ -211,6 +211,14 @@ namespace VelleTix
             using (var pen = new Pen(Color.FromArgb(236, 239, 243))) e.Graphics.DrawLine(pen, e.Bounds.Left + 12, e.Bounds.Bottom - 1, e.Bounds.Right - 12, e.Bounds.Bottom - 1);
         }
 
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            // Closing the main window ends the program, so the open notes are saved first; a
+            // failed save keeps it open, as a note's own close does.
+            if (!CloudSync.FlushOpen()) e.Cancel = true;
+            base.OnFormClosing(e);
+        }
+
         protected override void Dispose(bool disposing)
         {
             if (disposing)

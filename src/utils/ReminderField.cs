@@ -70,8 +70,6 @@ namespace VelleTix.utils
                 // AddYears, AddMonths or AddDays can throw past DateTime limits; the catch below
                 // leaves the value unchanged.
                 candidate=dateMode?(start<4?value.AddYears(step):(start<7?value.AddMonths(step):value.AddDays(step))):(start<3?value.AddHours(step):value.AddMinutes(step));
-                // Time mode steps within the day, so passing midnight keeps the date.
-                if(!dateMode)candidate=value.Date.Add(candidate.TimeOfDay);
                 if(dateMode&&(candidate<DateTimePicker.MinimumDateTime||candidate>DateTimePicker.MaximumDateTime))return;
                 Accept(candidate);SyncText();
                 // Reselects the stepped segment so repeated Up/Down keeps changing the same part.

@@ -254,7 +254,13 @@ namespace VelleTix.utils
                 case "close": Close(); break;
                 case "check":
                     Clipboard.SetImage(Annotated());
-                    using (var shot = Annotated()) ScreenshotHelper.PreviewImage(shot);
+                    // Pinned: the image stays on top where the region was.
+                    using (var shot = Annotated())
+                    {
+                        var pin = ScreenshotHelper.PreviewImage(shot);
+                        pin.TopMost = true;
+                        pin.Location = Location;
+                    }
                     Close();
                     break;
                 default: Choose(tool == id ? null : id); break;
@@ -408,6 +414,8 @@ namespace VelleTix.utils
             var box = typing;
             typing = null;
             Controls.Remove(box);
+            // The box had the keyboard; the window takes it back so Ctrl+Z and Esc reach it.
+            Focus();
             if (box.Text.Length > 0) Add(new Mark { Kind = "text", Text = box.Text, From = box.Location, To = box.Location });
             box.Dispose();
         }

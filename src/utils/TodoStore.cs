@@ -122,7 +122,12 @@ namespace VelleTix.utils
             }
         }
 
-        private static bool Pending(TodoItem item, string owner) { return item.SyncedOwner != owner || item.SyncedRevision != item.CloudRevision; }
+        /// <summary>
+        /// An item no account has acknowledged goes to whoever is signed in; one an account
+        /// acknowledged belongs to that account, as a claimed note does, and is pending only for
+        /// it when changed since.
+        /// </summary>
+        private static bool Pending(TodoItem item, string owner) { return (item.SyncedOwner == null || item.SyncedOwner == owner) && item.SyncedRevision != item.CloudRevision; }
 
         internal static bool HasPendingCloudChanges(string owner)
         {

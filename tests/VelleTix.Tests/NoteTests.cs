@@ -20,7 +20,11 @@ namespace VelleTix.Tests
                 var editor = new note(path);
                 editor.Show();
                 editor.Editor.AppendText("Shopping list\nbuy apples and pears");
-                editor.Close();
+                // Closing the main window saves the open note before the program ends.
+                var quick = new Quick();
+                quick.Show();
+                quick.Close();
+                editor.DiscardAndClose();
                 await Pump(50);
             });
             var item = Quick.ReadNotes().Single();

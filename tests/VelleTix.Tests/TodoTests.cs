@@ -67,7 +67,7 @@ namespace VelleTix.Tests
         }
 
         [Fact]
-        public void UpAndDownStepTheSegmentUnderTheCaretAndTimeModeKeepsTheDate()
+        public void UpAndDownStepTheSegmentUnderTheCaret()
         {
             var step = typeof(ReminderField).GetMethod("InputKeyDown", BindingFlags.NonPublic | BindingFlags.Instance);
             Action<ReminderField, int, Keys> press = (field, caret, key) =>
@@ -87,20 +87,21 @@ namespace VelleTix.Tests
                     press(date, 9, Keys.Up);
                     Assert.Equal(new DateTime(2025, 3, 1), date.Value.Date);
 
+                    // The form reads only the time field's time of day.
                     press(time, 1, Keys.Up);
-                    Assert.Equal(new DateTime(2026, 5, 6, 0, 30, 0), time.Value);
+                    Assert.Equal(new TimeSpan(0, 30, 0), time.Value.TimeOfDay);
                     press(time, 4, Keys.Down);
-                    Assert.Equal(new DateTime(2026, 5, 6, 0, 29, 0), time.Value);
+                    Assert.Equal(new TimeSpan(0, 29, 0), time.Value.TimeOfDay);
                     Input(time).Text = "07:15";
                     Assert.True(time.Commit());
-                    Assert.Equal(new DateTime(2026, 5, 6, 7, 15, 0), time.Value);
+                    Assert.Equal(new TimeSpan(7, 15, 0), time.Value.TimeOfDay);
                 }
                 await Pump(0);
             });
         }
 
         [Fact]
-        public void ChangesAfterPreparingStayPendingAndSeenDeletionsWaitForTheCloud()
+        public void ChangesAfterPreparingStayPendingSeenDeletionsWaitForTheCloudAndTodosStayWithTheirAccount()
         {
             var kept = TodoStore.Add("a");
             var deleted = TodoStore.Add("b");
@@ -122,6 +123,12 @@ namespace VelleTix.Tests
             Assert.False(TodoStore.HasPendingCloudChanges("u1"));
             TodoStore.Reload();
             Assert.Single(TodoStore.Items);
+
+            // A todo acknowledged by u1 is not prepared for u2, even when changed; a new one is.
+            TodoStore.Update(TodoStore.Items.Single(), item => item.Text = "a3");
+            var fresh = TodoStore.Add("new");
+            Assert.Equal(new[] { fresh.CloudId }, TodoStore.PrepareCloudChanges("u2").Select(item => item.CloudId));
+            Assert.Equal(2, TodoStore.PrepareCloudChanges("u1").Count);
         }
     }
 }

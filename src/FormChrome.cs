@@ -18,6 +18,7 @@ namespace VelleTix
             get { return _appIcon ?? (_appIcon = System.Drawing.Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath)); }
         }
         private static System.Drawing.Icon _appIcon;
+        private static readonly System.Drawing.Icon FrameworkIcon = new Form().Icon;
 
         internal const int NoteHeaderHeight = 28;
         internal const int NoteHeaderButtonSize = 26;
@@ -111,8 +112,9 @@ namespace VelleTix
             if (showIcon)
             {
                 icon = new PictureBox { Size = new Size(logoSize, logoSize), SizeMode = PictureBoxSizeMode.Zoom};
-                // The form's own icon takes precedence over the shared app icon.
-                var appIcon = f.Icon ?? FormChrome.AppIcon;
+                // The form's own icon takes precedence over the shared app icon. Form.Icon is never
+                // null: a form that set none reports the framework's shared default icon instead.
+                var appIcon = ReferenceEquals(f.Icon, FrameworkIcon) ? FormChrome.AppIcon : f.Icon;
                 if (appIcon != null)
                 {
                     var iconImage = CreateIconImage(appIcon);

@@ -82,9 +82,11 @@ namespace VelleTix.settings
                 if (working || MessageBox.Show(this, "退出后停止同步，本地副本会保留；重新登录原账号后可继续查看。", "退出账号", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
                 // RefreshStatus disables both buttons while working is set.
                 working = true; RefreshStatus();
+                // The error is shown after the closing refresh, which would otherwise overwrite it.
+                string error = null;
                 try { await sync.SignOut(); }
-                catch (Exception ex) { if (!IsDisposed) SetStatus(ex.Message, true); }
-                finally { working = false; if (!IsDisposed) RefreshStatus(); }
+                catch (Exception ex) { error = ex.Message; }
+                finally { working = false; if (!IsDisposed) { RefreshStatus(); if (error != null) SetStatus(error, true); } }
             };
             actions.Controls.AddRange(new Control[] { syncButton, logout });
             status = Label("", smallFont, MutedColor);

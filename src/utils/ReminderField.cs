@@ -41,8 +41,8 @@ namespace VelleTix.utils
             if(!input.MaskCompleted){parsed=default(DateTime);return false;}
             if(!DateTime.TryParseExact(input.Text,dateMode?"yyyy-MM-dd":"HH:mm",CultureInfo.InvariantCulture,DateTimeStyles.None,out parsed))return false;
             // Dates outside the DateTimePicker range are rejected so MonthCalendar.SetDate can
-            // take the value.
-            if(dateMode)return parsed>=DateTimePicker.MinimumDateTime&&parsed<=DateTimePicker.MaximumDateTime;
+            // take the value. Date mode keeps the current time of day and replaces only the date.
+            if(dateMode){parsed=parsed.Add(value.TimeOfDay);return parsed>=DateTimePicker.MinimumDateTime&&parsed<=DateTimePicker.MaximumDateTime;}
             // Time mode keeps the current date and replaces only the time of day.
             parsed=value.Date.Add(parsed.TimeOfDay);return true;
         }
@@ -70,6 +70,8 @@ namespace VelleTix.utils
                 // AddYears, AddMonths or AddDays can throw past DateTime limits; the catch below
                 // leaves the value unchanged.
                 candidate=dateMode?(start<4?value.AddYears(step):(start<7?value.AddMonths(step):value.AddDays(step))):(start<3?value.AddHours(step):value.AddMinutes(step));
+                // Time mode wraps within the day: stepping past midnight keeps the date.
+                if(!dateMode)candidate=value.Date.Add(candidate.TimeOfDay);
                 if(dateMode&&(candidate<DateTimePicker.MinimumDateTime||candidate>DateTimePicker.MaximumDateTime))return;
                 Accept(candidate);SyncText();
                 // Reselects the stepped segment so repeated Up/Down keeps changing the same part.
@@ -106,7 +108,7 @@ namespace VelleTix.utils
             {
                 // The field's font sizes the calendar; at 9.5 pt Mono also draws its day grid, which it drops at 9 pt.
                 var calendar=new MonthCalendar{MaxSelectionCount=1,ShowTodayCircle=false,Margin=Padding.Empty,Font=inputFont};calendar.SetDate(value.Date);
-                calendar.DateSelected+=delegate(object sender,DateRangeEventArgs e){Accept(e.Start.Date);SyncText();menu.Close();};AddPickerContent(menu,calendar);
+                calendar.DateSelected+=delegate(object sender,DateRangeEventArgs e){Accept(e.Start.Date.Add(value.TimeOfDay));SyncText();menu.Close();};AddPickerContent(menu,calendar);
             }
             else
             {

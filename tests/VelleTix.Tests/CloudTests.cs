@@ -115,6 +115,18 @@ namespace VelleTix.Tests
                 Assert.StartsWith("已同步", status.Text);
                 Assert.Equal("buy milk", (string)server.State.SelectToken("todos.*.*.text"));
                 Assert.False(TodoStore.HasPendingCloudChanges(sync.Session.UserId));
+                // Signing out while an open note cannot be saved fails, and the window says why.
+                var stuck = Quick.Open(Directory.CreateDirectory(Path.Combine(Root, "notes", "stuck.rtf")).FullName);
+                stuck.Editor.AppendText("unsaved");
+                var logout = (Button)typeof(AccountForm).GetField("logout", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
+                using (AnswerMessageBoxes())
+                {
+                    logout.PerformClick();
+                    await Until(() => logout.Enabled);
+                }
+                Assert.Equal("便签尚未保存，暂不能退出账号。", status.Text);
+                Assert.NotNull(sync.Session);
+                stuck.DiscardAndClose();
                 form.Close();
 
                 var second = await SignIn(other);

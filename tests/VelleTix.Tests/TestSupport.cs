@@ -70,6 +70,15 @@ namespace VelleTix.Tests
             while (DateTime.UtcNow < until) { Application.DoEvents(); await Task.Delay(10); }
         }
 
+        /// <summary>Answers every message box (Mono shows each as a form) with OK until disposed.</summary>
+        protected static IDisposable AnswerMessageBoxes()
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += delegate { foreach (Form box in new FormCollectionCopy()) if (box.GetType().Name == "MessageBoxForm") box.DialogResult = DialogResult.OK; };
+            timer.Start();
+            return timer;
+        }
+
         private sealed class FormCollectionCopy : System.Collections.Generic.List<Form>
         {
             internal FormCollectionCopy() { foreach (Form form in Application.OpenForms) Add(form); }

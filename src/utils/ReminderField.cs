@@ -42,7 +42,7 @@ namespace VelleTix.utils
             if(!DateTime.TryParseExact(input.Text,dateMode?"yyyy-MM-dd":"HH:mm",CultureInfo.InvariantCulture,DateTimeStyles.None,out parsed))return false;
             // Dates outside the DateTimePicker range are rejected so MonthCalendar.SetDate can
             // take the value. Date mode keeps the current time of day and replaces only the date.
-            if(dateMode){parsed=parsed.Add(value.TimeOfDay);return parsed>=DateTimePicker.MinimumDateTime&&parsed<=DateTimePicker.MaximumDateTime;}
+            if(dateMode){bool inRange=parsed>=DateTimePicker.MinimumDateTime&&parsed<=DateTimePicker.MaximumDateTime;parsed=parsed.Add(value.TimeOfDay);return inRange;}
             // Time mode keeps the current date and replaces only the time of day.
             parsed=value.Date.Add(parsed.TimeOfDay);return true;
         }

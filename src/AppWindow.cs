@@ -146,8 +146,8 @@ namespace VelleTix
                 // system suggests.
                 if (m.Msg == 0x02E4 && m.LParam != IntPtr.Zero) // WM_GETDPISCALEDSIZE
                 {
-                    System.Runtime.InteropServices.Marshal.WriteInt32(m.LParam, 0, Width);
-                    System.Runtime.InteropServices.Marshal.WriteInt32(m.LParam, 4, Height);
+                    Marshal.WriteInt32(m.LParam, 0, Width);
+                    Marshal.WriteInt32(m.LParam, 4, Height);
                     m.Result = new IntPtr(1);
                     return;
                 }

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using VelleTix.utils;
 
@@ -12,28 +13,28 @@ namespace VelleTix
     {
         private const int HeaderHeight = 36;
 
-        public static System.Drawing.Icon AppIcon
+        public static Icon AppIcon
         {
             // Cached lazily from the executable's associated icon and shared by all windows.
-            get { return _appIcon ?? (_appIcon = System.Drawing.Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath)); }
+            get { return _appIcon ?? (_appIcon = Icon.ExtractAssociatedIcon(Application.ExecutablePath)); }
         }
-        private static System.Drawing.Icon _appIcon;
-        private static readonly System.Drawing.Icon FrameworkIcon = new Form().Icon;
+        private static Icon _appIcon;
+        private static readonly Icon FrameworkIcon = new Form().Icon;
 
         internal const int NoteHeaderHeight = 28;
         internal const int NoteHeaderButtonSize = 26;
         internal const int NoteHeaderLogoSize = 18;
 
-        [System.Runtime.InteropServices.DllImport("dwmapi.dll")]
+        [DllImport("dwmapi.dll")]
         private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int attrValue, int attrSize);
 
-        internal static System.Drawing.Bitmap CreateIconImage(System.Drawing.Icon icon)
+        internal static Bitmap CreateIconImage(Icon icon)
         {
             if (icon == null) return null;
             // An icon made by FromHandle does not own the handle, so disposing the wrapper leaves
             // the source icon intact. The returned bitmap is a new object that the caller
             // disposes.
-            using (var extractedIcon = System.Drawing.Icon.FromHandle(icon.Handle))
+            using (var extractedIcon = Icon.FromHandle(icon.Handle))
             {
                 return extractedIcon.ToBitmap();
             }
@@ -114,7 +115,7 @@ namespace VelleTix
                 icon = new PictureBox { Size = new Size(logoSize, logoSize), SizeMode = PictureBoxSizeMode.Zoom};
                 // The form's own icon takes precedence over the shared app icon. Form.Icon is never
                 // null: a form that set none reports the framework's shared default icon instead.
-                var appIcon = ReferenceEquals(f.Icon, FrameworkIcon) ? FormChrome.AppIcon : f.Icon;
+                var appIcon = ReferenceEquals(f.Icon, FrameworkIcon) ? AppIcon : f.Icon;
                 if (appIcon != null)
                 {
                     var iconImage = CreateIconImage(appIcon);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -25,8 +26,8 @@ namespace VelleTix.settings
         private readonly LinkLabel register;
         private readonly LinkLabel profileLink;
         private readonly Font ownedFont = new Font("Microsoft YaHei UI", 9f), titleFont = new Font("Microsoft YaHei UI", 12f, FontStyle.Bold), smallFont = new Font("Microsoft YaHei UI", 8.5f);
-        private readonly System.Collections.Generic.Dictionary<Control, Font> logicalFonts = new System.Collections.Generic.Dictionary<Control, Font>();
-        private readonly System.Collections.Generic.Dictionary<Font, Font> deviceFonts = new System.Collections.Generic.Dictionary<Font, Font>();
+        private readonly Dictionary<Control, Font> logicalFonts = new Dictionary<Control, Font>();
+        private readonly Dictionary<Font, Font> deviceFonts = new Dictionary<Font, Font>();
         private int fontDpi;
         private bool working, released, layoutReady, arranging, refreshing, cloudRefreshQueued;
         private bool showLogin = true;
@@ -152,17 +153,17 @@ namespace VelleTix.settings
         /// </summary>
         private void ApplyFonts()
         {
-            var obsolete = new System.Collections.Generic.List<Font>();
+            var obsolete = new List<Font>();
             if (fontDpi != DeviceDpi)
             {
                 obsolete.AddRange(deviceFonts.Values);
                 deviceFonts.Clear();
                 float factor = DeviceDpi / (96f * UiDpi.Factor);
-                foreach (System.Collections.Generic.KeyValuePair<Control, Font> pair in logicalFonts)
+                foreach (KeyValuePair<Control, Font> pair in logicalFonts)
                     if (!deviceFonts.ContainsKey(pair.Value)) deviceFonts.Add(pair.Value, new Font(pair.Value.FontFamily, pair.Value.SizeInPoints * factor, pair.Value.Style, GraphicsUnit.Point));
                 fontDpi = DeviceDpi;
             }
-            foreach (System.Collections.Generic.KeyValuePair<Control, Font> pair in logicalFonts)
+            foreach (KeyValuePair<Control, Font> pair in logicalFonts)
             {
                 Font exact = deviceFonts[pair.Value];
                 // Reassigning the same font object would still raise font and layout events, so it

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
@@ -8,12 +9,12 @@ namespace VelleTix.utils;
 internal sealed class ScreenshotToolbarPanel : Panel
 {
     private readonly Action<string> invoke;
-    internal readonly System.Collections.Generic.Dictionary<string, ToolIconButton> Buttons = new();
+    internal readonly Dictionary<string, ToolIconButton> Buttons = new();
     private readonly ToolTip tips = new();
     /// <summary>
     /// This keeps display order including separators. Buttons holds only icons, keyed by id.
     /// </summary>
-    private readonly System.Collections.Generic.List<Control> items = new();
+    private readonly List<Control> items = new();
     private int cornerRadius = 8;
 
     internal ScreenshotToolbarPanel(Action<string> invoke)

@@ -175,7 +175,7 @@ namespace VelleTix
 
             // Attribute 33 with value 2 asks DWM for rounded corners. It runs on Load so the
             // handle exists, and its result is ignored.
-            f.Load += (s, e) => { try { int trueB = 2; DwmSetWindowAttribute(f.Handle, 33, ref trueB, 4); } catch { } };
+            f.Load += (s, e) => { try { int cornerPreference = 2; DwmSetWindowAttribute(f.Handle, 33, ref cornerPreference, 4); } catch { } };
             return chrome;
         }
 

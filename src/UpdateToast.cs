@@ -198,10 +198,10 @@ namespace VelleTix {
                 if (hovered) using (SolidBrush fill=new SolidBrush(Color.FromArgb(242,246,250))) e.Graphics.FillEllipse(fill,1,1,ClientSize.Width-2,ClientSize.Height-2);
                 // The arms reach 28% of the shorter side from the center. On a 28 px button that
                 // is 7.84.
-                float radius=Math.Min(ClientSize.Width,ClientSize.Height)*0.28f, center_x=ClientSize.Width/2f, center_y=ClientSize.Height/2f;
+                float radius=Math.Min(ClientSize.Width,ClientSize.Height)*0.28f, centerX=ClientSize.Width/2f, centerY=ClientSize.Height/2f;
                 using (Pen pen=new Pen(ForeColor,Math.Max(1.3f,DeviceDpi/96f*1.5f))) { pen.StartCap=pen.EndCap=LineCap.Round;
-                    e.Graphics.DrawLine(pen,center_x-radius,center_y-radius,center_x+radius,center_y+radius);
-                    e.Graphics.DrawLine(pen,center_x+radius,center_y-radius,center_x-radius,center_y+radius); }
+                    e.Graphics.DrawLine(pen,centerX-radius,centerY-radius,centerX+radius,centerY+radius);
+                    e.Graphics.DrawLine(pen,centerX+radius,centerY-radius,centerX-radius,centerY+radius); }
                 if (Focused && ShowFocusCues) ControlPaint.DrawFocusRectangle(e.Graphics, ClientRectangle);
             }
         }

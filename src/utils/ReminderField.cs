@@ -17,7 +17,7 @@ namespace VelleTix.utils
         private readonly bool dateMode;private readonly MaskedTextBox input;private readonly ToolIconButton picker;private readonly NoteTheme theme;private readonly Font inputFont;
         private readonly List<ToolStripDropDown> menus=new List<ToolStripDropDown>();
         private ToolStripDropDown popup;private bool releasing;private DateTime value;public event EventHandler ValueChanged;
-        private float S{get{return DeviceDpi/96f;}}private bool syncing;private bool invalid;
+        private float DpiScale{get{return DeviceDpi/96f;}}private bool syncing;private bool invalid;
         public ReminderField(bool dateMode,NoteTheme theme)
         {
             this.dateMode=dateMode;this.theme=theme;value=DateTime.Now;BackColor=Color.White;
@@ -81,17 +81,17 @@ namespace VelleTix.utils
         }
         private void LayoutInput()
         {
-            int size=(int)(24*S),gap=(int)(9*S),right=(int)(5*S);picker.IconSize=18;
+            int size=(int)(24*DpiScale),gap=(int)(9*DpiScale),right=(int)(5*DpiScale);picker.IconSize=18;
             picker.Bounds=new Rectangle(Width-size-right,(Height-size)/2,size,size);
             // The input keeps at least 30 px of width even when the control is narrow.
-            input.SetBounds(gap,Math.Max(0,(Height-input.PreferredHeight)/2),Math.Max(30,picker.Left-gap-(int)(3*S)),input.PreferredHeight);
+            input.SetBounds(gap,Math.Max(0,(Height-input.PreferredHeight)/2),Math.Max(30,picker.Left-gap-(int)(3*DpiScale)),input.PreferredHeight);
         }
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);e.Graphics.SmoothingMode=SmoothingMode.AntiAlias;
             // The child controls get the same fill so they blend into the rounded background.
             Color fill=Enabled?Color.FromArgb(248,250,252):Color.FromArgb(246,247,249);input.BackColor=picker.BackColor=fill;
-            using(GraphicsPath path=TodoListForm.Rounded(new Rectangle(0,0,Width-1,Height-1),Math.Max(5,(int)(8*S))))
+            using(GraphicsPath path=TodoListForm.Rounded(new Rectangle(0,0,Width-1,Height-1),Math.Max(5,(int)(8*DpiScale))))
             {
                 using(SolidBrush brush=new SolidBrush(fill)) e.Graphics.FillPath(brush,path);
                 using(Pen pen=new Pen(invalid?Color.FromArgb(204,83,72):(ContainsFocus?theme.IconHover:Color.FromArgb(228,233,239)))) e.Graphics.DrawPath(pen,path);
@@ -112,7 +112,7 @@ namespace VelleTix.utils
             }
             else
             {
-                var times=new ListBox{BorderStyle=BorderStyle.None,DrawMode=DrawMode.OwnerDrawFixed,ItemHeight=(int)(30*S),IntegralHeight=false,Size=new Size(Math.Max((int)(140*S),Width-14),(int)(210*S)),Font=inputFont};
+                var times=new ListBox{BorderStyle=BorderStyle.None,DrawMode=DrawMode.OwnerDrawFixed,ItemHeight=(int)(30*DpiScale),IntegralHeight=false,Size=new Size(Math.Max((int)(140*DpiScale),Width-14),(int)(210*DpiScale)),Font=inputFont};
                 // 96 entries = 24 hours × 4 quarter hours.
                 for(int i=0;i<96;i++)times.Items.Add(new DateTime(2000,1,1).AddMinutes(i*15).ToString("HH:mm",CultureInfo.InvariantCulture));
                 // Rounds down to the quarter hour: 09:40 gives 9*4+40/15 = 38, the "09:30" row.

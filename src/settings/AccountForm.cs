@@ -307,7 +307,7 @@ namespace VelleTix.settings
                 syncButton.Enabled = !sync.Busy && !working; logout.Enabled = !working;
                 // Enter triggers sync when signed in and login otherwise. Login stays disabled in
                 // incognito mode.
-                login.Enabled = !working && !Storage.Incognito; AcceptButton = signedIn ? (IButtonControl)syncButton : login;
+                login.Enabled = !working && !Storage.Incognito; AcceptButton = signedIn ? syncButton : login;
                 string message = Storage.Incognito ? "无痕模式下不登录、不上传便签。"
                     : sync.Session != null
                             ? sync.Status + (sync.LastSyncUtc.HasValue ? "\n上次同步：" + sync.LastSyncUtc.Value.ToLocalTime().ToString("MM-dd HH:mm") : "")

@@ -124,8 +124,7 @@ namespace VelleTix.utils
                     using(SolidBrush brush=new SolidBrush(selected?Color.FromArgb(234,241,250):Color.White))e.Graphics.FillRectangle(brush,e.Bounds);
                     Rectangle text=Rectangle.Inflate(e.Bounds,-10,0);TextRenderer.DrawText(e.Graphics,times.Items[e.Index].ToString(),inputFont,text,selected?theme.IconHover:Color.FromArgb(43,47,54),TextFormatFlags.VerticalCenter);
                 };
-                Action choose=null;
-                choose=delegate{if(times.SelectedIndex<0)return;Accept(value.Date.AddMinutes(times.SelectedIndex*15));SyncText();menu.Close();};
+                Action choose=delegate{if(times.SelectedIndex<0)return;Accept(value.Date.AddMinutes(times.SelectedIndex*15));SyncText();menu.Close();};
                 times.Click+=delegate{choose();};
                 times.KeyDown+=delegate(object sender,KeyEventArgs e){if(e.KeyCode==Keys.Return){e.SuppressKeyPress=true;choose();}};
                 AddPickerContent(menu,times);

@@ -146,7 +146,7 @@ internal sealed class ScreenshotToolbarForm : AppWindow
         Controls.Add(Tools);
     }
     protected override bool ShowWithoutActivation => true;
-    protected override CreateParams CreateParams { get { var p = base.CreateParams; p.ExStyle |= unchecked((int)0x08000000); p.ClassStyle |= 0x00020000; return p; } }
+    protected override CreateParams CreateParams { get { var p = base.CreateParams; p.ExStyle |= 0x08000000; p.ClassStyle |= 0x00020000; return p; } }
     internal void Follow(Form owner)
     {
         if (IsDisposed || owner.IsDisposed) return;
